@@ -15,8 +15,8 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
     /// </summary>
     public class NetworkConnectivityChecker
     {
-        private const string CLOUDFLARE_HOSTNAME = "1.1.1.1";
-        private const string GOOGLE_DNS_HOSTNAME = "8.8.8.8";
+        private static readonly string CLOUDFLARE_HOSTNAME = Environment.GetEnvironmentVariable("CLOUDFLARE_HOSTNAME") ?? "1.1.1.1";
+        private static readonly string GOOGLE_DNS_HOSTNAME = Environment.GetEnvironmentVariable("GOOGLE_DNS_HOSTNAME") ?? "8.8.8.8";
         private const string EXAMPLE_HOSTNAME = "example.com";
         private const string GOOGLE_HOSTNAME = "google.com";
         private const string WEBAPP_EVBEFEN_HOSTNAME = "webapp.brand.example";
