@@ -36,8 +36,8 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
         /// </summary>
         public (eCheckStatus, eCheckStatus) DnsAndTaldanixServersPingTestStatuses;
         /// <summary>
-        /// Filled by successful DNS lookups and later pinged by the vendor-server ping check; it is
-        /// never cleared, so addresses build up across calls.
+        /// Filled by successful vendor DNS lookups and later pinged by the vendor-server ping check;
+        /// it is never cleared, so addresses build up across calls.
         /// </summary>
         private List<string> DnsServersResponseAdresses { get; set; } = new();
 
@@ -208,6 +208,7 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
                 Ping ping = new();
                 int totalPacketLoss = 0;
                 bool lowLatencyDetected = false;
+                bool highLatencyDetected = false;
                 foreach (var target in targets)
                 {
                     // Sends 100 pings per target, 200 ms apart, so each target adds at least 20
@@ -222,16 +223,19 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
                         }
 
                         PingReply reply = await ping.SendPingAsync(target);
+                        // Every answered reply must come back within 50 ms; failed replies carry no
+                        // round-trip time and count only as loss.
                         if (reply.Status != IPStatus.Success)
                         {
                             totalPacketLoss++;
                         }
-
-                        // A single reply at or under 50 ms is enough for the latency condition,
-                        // and a failed reply can also count here if its round-trip time is low.
-                        if (reply.RoundtripTime <= MAX_ACCEPTABLE_LATENCY_IN_MS)
+                        else if (reply.RoundtripTime <= MAX_ACCEPTABLE_LATENCY_IN_MS)
                         {
                             lowLatencyDetected = true;
+                        }
+                        else
+                        {
+                            highLatencyDetected = true;
                         }
 
                         await Task.Delay(PING_INTERVAL_IN_MS);
@@ -242,8 +246,8 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
                     }
                 }
 
-                // Both conditions are always evaluated because the non-short-circuit & is used.
-                result = totalPacketLoss <= MAX_ACCEPTABLE_PACKAGE_LOSS & lowLatencyDetected ?
+                // All conditions are always evaluated because the non-short-circuit & is used.
+                result = totalPacketLoss <= MAX_ACCEPTABLE_PACKAGE_LOSS & lowLatencyDetected & !highLatencyDetected ?
                          await CheckResponseHelper.PassedResponseAsync("CheckConnection") :
                          await CheckResponseHelper.ErrorResponseAsync(eCheckStatus.Error, "ConnectionQualityForPacketLossFail");
             }
@@ -353,7 +357,11 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
 
                 if (dnsServersResponseAdresses.Any())
                 {
-                    DnsServersResponseAdresses.AddRange(dnsServersResponseAdresses);
+                    if (hostnamePrivacy == eLookupHostnamePrivacy.Taldanix)
+                    {
+                        DnsServersResponseAdresses.AddRange(dnsServersResponseAdresses);
+                    }
+
                     return await CheckResponseHelper.PassedResponseAsync(hostnamePrivacy == eLookupHostnamePrivacy.Public ?
                                                            "CheckPublicDnsResponse" :
                                                            "CheckTaldanixDnsResponses");

@@ -82,7 +82,10 @@ namespace TALDANIX.Check.Server.Tests
             await checker.CallCheckIfTaldanixDnsResponsesAsync(CancellationToken.None);
             AssertResult(await checker.CheckTaldanixServersPingableAsync(CancellationToken.None), eCheckStatus.Passed);
 
-            AssertResult(await new NetworkConnectivityChecker(ADAPTER).CheckTaldanixServersPingableAsync(CancellationToken.None),
+            // Public names resolve to answering hosts, but no vendor address is known.
+            NetworkConnectivityChecker publicOnly = new(ADAPTER);
+            await publicOnly.CallCheckIfPublicDnsResponsesAsync(CancellationToken.None);
+            AssertResult(await publicOnly.CheckTaldanixServersPingableAsync(CancellationToken.None),
                          eCheckStatus.Error, "TaldanixServersPingWarning");
         }
 
@@ -101,6 +104,28 @@ namespace TALDANIX.Check.Server.Tests
 
             AssertResult(await new NetworkConnectivityChecker(ADAPTER).CheckConnectionQualityForPacketLossAsync(CancellationToken.None),
                          eCheckStatus.Error, "ConnectionQualityForPacketLossFail");
+
+            // Pings to 10.77.0.11 (local, so through lo) at 2 kbit/s: all answered, the first ones
+            // fast and the rest in about 100 ms.
+            Tc("qdisc add dev lo root handle 1: htb");
+            Tc("class add dev lo parent 1: classid 1:1 htb rate 2kbit burst 200");
+            Tc("filter add dev lo parent 1: protocol ip u32 match ip dst 10.77.0.11 match ip protocol 1 0xff flowid 1:1");
+            try
+            {
+                AssertResult(await checker.CheckConnectionQualityForPacketLossAsync(CancellationToken.None),
+                             eCheckStatus.Error, "ConnectionQualityForPacketLossFail");
+            }
+            finally
+            {
+                Tc("qdisc del dev lo root");
+            }
+        }
+
+        private static void Tc(string arguments)
+        {
+            using System.Diagnostics.Process tc = System.Diagnostics.Process.Start("tc", arguments);
+            tc.WaitForExit();
+            Assert.Equal(0, tc.ExitCode);
         }
 
         [Fact]
