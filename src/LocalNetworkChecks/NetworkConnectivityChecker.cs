@@ -205,7 +205,7 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
 
             try
             {
-                Ping ping = new();
+                using Ping ping = new();
                 int totalPacketLoss = 0;
                 bool lowLatencyDetected = false;
                 bool highLatencyDetected = false;
@@ -288,7 +288,7 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
         {
             try
             {
-                Ping pingTester = new Ping();
+                using Ping pingTester = new Ping();
                 foreach (string ipAddress in addresses)
                 {
                     PingReply reply = await pingTester.SendPingAsync(ipAddress);

@@ -91,7 +91,7 @@ namespace TALDANIX.Check.Server.Loggers
         {
             try
             {
-                if (!File.Exists(Environment.CurrentDirectory))
+                if (!File.Exists(LogFilePath))
                 {
                     StreamWriter sw = File.CreateText(LogFilePath);
                     sw.Flush();

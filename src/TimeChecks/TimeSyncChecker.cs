@@ -29,12 +29,12 @@ namespace TALDANIX.Check.Server.TimeChecks
 
             try
             {
-                RestClient client = new(new RestClientOptions(SERVER_TIME_API_URL));
+                using RestClient client = new(new RestClientOptions(SERVER_TIME_API_URL));
                 RestRequest request = new RestRequest()
                                .AddHeader(ACCEPT_HEADER_NAME, "application/json")
                                .AddHeader(API_VERSION_HEADER_NAME, API_VERSION_HEADER_VALUE);
 
-                RestResponse response = await client.GetAsync(request);
+                RestResponse response = await client.GetAsync(request, token);
                 // A failed HTTP response is logged with its error and body and reported as
                 // Critical without parsing.
                 if (!response.IsSuccessful)
