@@ -153,7 +153,7 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
             await CheckResponseHelper.StartedResponseAsync("CheckConnection");
 
             List<string> testAdresses = new List<string>();
-            List<string> pingableTargets = new List<string> { };
+            List<string> pingableTargets = new List<string>();
 
             // Public resolvers are pinged only when the DNS servers passed their ping, and the
             // vendor host only when a vendor server passed.
@@ -385,9 +385,8 @@ namespace TALDANIX.Check.Server.LocalNetworkChecks
         {
             // Only IPv4 A records are read, so hosts with only IPv6 records resolve to an empty
             // list.
-            var addresses = (await new LookupClient(new LookupClientOptions(dnsServer)).QueryAsync(domain, QueryType.A, QueryClass.IN))
-                            .Answers.ARecords().Select(record => record.Address).ToList();
-            return addresses;
+            return (await new LookupClient(new LookupClientOptions(dnsServer)).QueryAsync(domain, QueryType.A, QueryClass.IN))
+                   .Answers.ARecords().Select(record => record.Address).ToList();
         }
 
         private async Task LogForDnsLookupResponseAsync(eLookupHostnamePrivacy hostnamePrivacy, Exception ex)
