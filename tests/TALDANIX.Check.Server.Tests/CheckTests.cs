@@ -7,7 +7,7 @@ using Xunit;
 namespace TALDANIX.Check.Server.Tests
 {
     /// <summary>
-    /// One test a job, run inside stubs/testnet.sh: tchk0 is the adapter with a gateway and DNS
+    /// One test per check, run inside stubs/testnet.sh: tchk0 is the adapter with a gateway and DNS
     /// servers, lo has no gateway and "none" names no adapter. All tests share FileLogger, so they
     /// stay in this one class and run one after another.
     /// </summary>
